@@ -70,7 +70,7 @@ namespace Talbenor.Web.UI.FireServiceQueryTool
         {
             ConfigureFireQueryDialog localConfigureFireQueryDialog = new ConfigureFireQueryDialog();
             localConfigureFireQueryDialog.ID = "FireQueryAdminDlg";
-            localConfigureFireQueryDialog.MenuItemID = "FireQuerAdminMenuItem";
+            localConfigureFireQueryDialog.MenuItemID = "FireQueryAdminMenuItem";
             localConfigureFireQueryDialog.TitleText = "Configure Fire Query Tool";
             localConfigureFireQueryDialog.DialogWidth = Talbenor.Web.UI.Controls.DialogWidthEnum.Small;
             localConfigureFireQueryDialog.CssClass = "hidden";

@@ -176,7 +176,7 @@ namespace Talbenor.Web.UI.FireServiceQueryTool.Configuration
                 {
                     FireQueryDb DB = new FireQueryDb();
                     // Only columns with one of these date and time SQL types are returned.
-                    columns = DB.GetColumns(connectionName, table, new string[] { "smalldatetime", "datetime", "datetime2", "date", "timestamp" }, new string[] { }, false);
+                    columns = DB.GetColumns(connectionName, table, new string[] { "smalldatetime", "datetime", "datetime2", "date", "timestamp", "timestamp without time zone", "timestamp with time zone" }, new string[] { }, false);
                     if (columns != null) System.Web.HttpContext.Current.Application[connectionName + "_" + table + "_datecolumns"] = columns;
                 }
             }

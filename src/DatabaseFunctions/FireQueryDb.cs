@@ -357,7 +357,8 @@ namespace Talbenor.Web.UI.FireServiceQueryTool.DatabaseFunctions
             }
             else if (conn.ProviderName.ToLower() == "npgsql")
             {
-                criteria.Add(string.Format("{0} BETWEEN to_date({1},'{3}') AND to_date({2},'{3}')",
+                // to_timestamp, unlike PostgreSQL's to_date, keeps the time of both ends.
+                criteria.Add(string.Format("{0} BETWEEN to_timestamp({1},'{3}') AND to_timestamp({2},'{3}')",
                            WrapColumnNameForSpaces(conn, config.DateColumn),
                            GetDBParameterString("StartDate", conn.ProviderName),
                            GetDBParameterString("EndDate", conn.ProviderName),
@@ -1052,11 +1053,12 @@ namespace Talbenor.Web.UI.FireServiceQueryTool.DatabaseFunctions
                 dbConnection.Open();
                 DataRow[] dataRows = GetRestrictions(dbConnection, "Columns");
                 string[] restrictions = new string[dataRows.Length];
-                // Only the slot for the "table" restriction is filled, so the schema lookup is
-                // limited to tableName.
+                // Only the slot for the "table" restriction ("TableName" in Npgsql) is filled, so
+                // the schema lookup is limited to tableName.
                 for (int i = 0; i < dataRows.Length; i++)
                 {
-                    if (dataRows[i]["RestrictionName"].ToString().ToLower() == "table")
+                    string restrictionName = dataRows[i]["RestrictionName"].ToString().ToLower();
+                    if (restrictionName == "table" || restrictionName == "tablename")
                     {
                         restrictions[i] = tableName;
                     }

@@ -5,29 +5,9 @@ using System.Web.Script.Serialization;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
-using Talbenor.GFB.Util.Data;
-using Talbenor.Web.UI.Common.Resources;
 using Talbenor.Web.UI.Controls.Map;
-using Talbenor.Web.UI.Controls.ProgressBar;
-using Talbenor.Web.UI.Controls.Toolbar;
-using Talbenor.Configuration.Parameter;
-using Talbenor.Extension;
-using Talbenor.Geofence.Data.Types;
-using Talbenor.GFB.DataAccess;
-using Talbenor.GFB.Util;
-using Talbenor.Map;
-using Talbenor.Security;
-using Talbenor.Security.Privileges;
-using Talbenor.Utilities;
-using Talbenor.Web.UI.Common.PrivFunctionality;
-using Talbenor.Web.UI.Common.UserNotifications;
 using Talbenor.Web.UI.Controls.Dialog;
-using Talbenor.Web.UI.Controls.FormControls.Fields;
-using Talbenor.Web.UI.Controls.FormControls.Properties;
-using Talbenor.Web.UI.Controls.FormControls.Widgets;
 using Talbenor.Web.UI.FireServiceQueryTool.FormControls;
-using Talbenor.Web.UI.PageManager;
-using Talbenor.Web.UI.Utils;
 
 
 namespace Talbenor.Web.UI.FireServiceQueryTool.Dialogs

@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="Talbenor.Web.UI.FireServiceQueryTool.FireQueryTools, Talbenor.Web.UI.FireServiceQueryTool" %>
