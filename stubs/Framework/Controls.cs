@@ -9,7 +9,7 @@ using System.Web.UI.WebControls;
 
 namespace Talbenor.Web.UI.Controls
 {
-    public enum DialogWidthEnum { Small, Medium, Large }
+    public enum DialogWidthEnum { Small }
 
     public class ButtonBase : WebControl { }
 
