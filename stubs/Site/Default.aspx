@@ -2,7 +2,7 @@
 <%-- The example host's one page: menu, map stand-in and the plug-in's dialogs. --%>
 <!DOCTYPE html>
 <html>
-<head runat="server"><title>Fire Query Tool example host</title></head>
+<head runat="server"><meta charset="utf-8" /><title>Fire Query Tool example host</title></head>
 <body>
 <form id="form" runat="server">
 <ul id="menu"><asp:PlaceHolder ID="MenuPlaceHolder" runat="server" /></ul>
