@@ -113,7 +113,7 @@ namespace Talbenor.Web.UI.FireServiceQueryTool
 
                     foreach (System.Data.DataColumn c in returnTable.Columns)
                     {
-                        s.Append(c.ColumnName + ",");
+                        s.Append(CsvField(c.ColumnName) + ",");
                     }
                     s.Remove(s.Length - 1, 1);
                     s.Append(Environment.NewLine);
@@ -123,7 +123,7 @@ namespace Talbenor.Web.UI.FireServiceQueryTool
                     {
                         for (int i = 0; i < returnTable.Columns.Count; i++)
                         {
-                            s.Append(r[i].ToString() + ",");
+                            s.Append((i > 0 ? "," : "") + CsvField(r[i].ToString()));
                         }
                         s.Append(Environment.NewLine);
                     }
@@ -135,8 +135,18 @@ namespace Talbenor.Web.UI.FireServiceQueryTool
             }
             catch (Exception ex)
             {
+                ErrorReporter.WriteError("FireQueryDownloadHandler", ex, Talbenor.Web.UI.Common.Util.Utilities.GetErrorLogFolder());
+                context.Response.StatusCode = 500;
                 context.Response.Write(ex.Message);
             }
+        }
+
+        /// <summary>
+        /// Quotes a CSV field that holds a comma, a quote or a line break, doubling its quotes.
+        /// </summary>
+        private static string CsvField(string value)
+        {
+            return value.IndexOfAny(new char[] { ',', '"', '\r', '\n' }) < 0 ? value : "\"" + value.Replace("\"", "\"\"") + "\"";
         }
 
         /// <summary>

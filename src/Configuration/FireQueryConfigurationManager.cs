@@ -81,8 +81,8 @@ namespace Talbenor.Web.UI.FireServiceQueryTool.Configuration
 
        
         /// <summary>
-        /// Returns an already loaded assembly whose full name matches exactly; otherwise this
-        /// assembly is returned, never null unless an exception is raised.
+        /// Returns an already loaded assembly whose full name matches exactly, or this assembly when
+        /// its own name is asked for; otherwise null, so the runtime goes on looking.
         /// </summary>
         static Assembly CurrentDomain_AssemblyResolve(Object sender, ResolveEventArgs args)
         {
@@ -95,7 +95,7 @@ namespace Talbenor.Web.UI.FireServiceQueryTool.Configuration
                 Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies();
                 List<Assembly> assemblyList = new List<Assembly>(assemblies);
                 single = assemblyList.Find((Assembly ass) => ass.FullName == assemblyName.FullName);
-                if (single == null)
+                if (single == null && name == Assembly.GetExecutingAssembly().GetName().Name)
                 {
                     single = Assembly.GetExecutingAssembly();
                 }

@@ -302,9 +302,9 @@ namespace Talbenor.Web.UI.FireServiceQueryTool.DatabaseFunctions
                                 string fromDate, string toDate, string fromTime, string toTime)
         {
             // Both dates must be dd/MM/yyyy, parsed with en-GB; anything else throws
-            // FormatException. toDate is parsed even when only definedDate was set.
+            // FormatException. An empty toDate, as with only definedDate set, is fromDate's day.
             DateTime startDate = DateTime.ParseExact(fromDate, "dd/MM/yyyy", new CultureInfo("en-GB"));
-            DateTime toDateTime = DateTime.ParseExact(toDate, "dd/MM/yyyy", new CultureInfo("en-GB"));
+            DateTime toDateTime = string.IsNullOrEmpty(toDate) ? startDate : DateTime.ParseExact(toDate, "dd/MM/yyyy", new CultureInfo("en-GB"));
 
             // Widens the range to whole days by default. For example, 01/02/2020 to 03/02/2020
             // becomes 01/02/2020 00:00:00.000 through 03/02/2020 23:59:59.999.
@@ -313,7 +313,7 @@ namespace Talbenor.Web.UI.FireServiceQueryTool.DatabaseFunctions
             // Times are applied only when both match HH:mm and betweenTimes is set; otherwise the
             // whole-day range stands. They move only the two ends of the range, not each day. For
             // example, 08:00 to 17:30 gives 01/02 08:00:00.000 through 03/02 17:30:59.999.
-            if (Regex.IsMatch(fromTime, @"^[0-2]{1}[0-9]{1}\:[0-5]{1}[0-9]{1}$") && Regex.IsMatch(toTime, @"^[0-2]{1}[0-9]{1}\:[0-5]{1}[0-9]{1}$"))
+            if (Regex.IsMatch(fromTime, @"^([01][0-9]|2[0-3])\:[0-5]{1}[0-9]{1}$") && Regex.IsMatch(toTime, @"^([01][0-9]|2[0-3])\:[0-5]{1}[0-9]{1}$"))
             {
                 string[] fromTimes = fromTime.Split(':');
                 string[] toTimes = toTime.Split(':');
@@ -419,11 +419,12 @@ namespace Talbenor.Web.UI.FireServiceQueryTool.DatabaseFunctions
             }
             else
             {
-                // The day number is passed as given to Weekday with first-day argument 1.
+                // Weekday with first-day argument 1 counts Sunday as 1, while DayOfWeek counts it
+                // as 0, so the day number is raised by one.
                 criteria.Add(string.Format("Weekday({0},1) = {1}",
                            WrapColumnNameForSpaces(conn,config.DateColumn),
                            GetDBParameterString("Day", conn.ProviderName)));
-                parameters.Add(GetParameter("Day",int.Parse(day),conn.ProviderName));
+                parameters.Add(GetParameter("Day",int.Parse(day) + 1,conn.ProviderName));
             }
 
         }
@@ -802,20 +803,21 @@ namespace Talbenor.Web.UI.FireServiceQueryTool.DatabaseFunctions
         /// </summary>
         public bool IsSameTable(string connectionName, string table)
         {
-            DbConnection connection = GetDbConnection(ConnectionString, Provider);
-
-            connection.Open();
-            string query = string.Format("SELECT COUNT(*) FROM FireQueryConfiguration WHERE ConnectionStringName={0} AND TableName={1}",
-                GetDBParameterString("ConnectionString",m_provider),
-                GetDBParameterString("TableName",m_provider));
-            long configures = RunScalarQuery(connection,
-                                            query,
-                                            new DbParameter[] { 
-                                                    GetParameter("ConnectionString",connectionName,m_provider),
-                                                    GetParameter("TableName",table,m_provider)
-                                            });
-            connection.Close();
-            return configures > 0;
+            using (DbConnection connection = GetDbConnection(ConnectionString, Provider))
+            {
+                connection.Open();
+                string query = string.Format("SELECT COUNT(*) FROM FireQueryConfiguration WHERE ConnectionStringName={0} AND TableName={1}",
+                    GetDBParameterString("ConnectionString",m_provider),
+                    GetDBParameterString("TableName",m_provider));
+                long configures = RunScalarQuery(connection,
+                                                query,
+                                                new DbParameter[] { 
+                                                        GetParameter("ConnectionString",connectionName,m_provider),
+                                                        GetParameter("TableName",table,m_provider)
+                                                });
+                connection.Close();
+                return configures > 0;
+            }
         }
 
         public string ConnectionString
@@ -905,30 +907,32 @@ namespace Talbenor.Web.UI.FireServiceQueryTool.DatabaseFunctions
         {
             List<QueryColumn> cols = new List<QueryColumn>();
             DBConnectionBase conn = GetDbConnection(connName);
-            DbConnection connection = GetDbConnection(conn.ConnectionString, conn.ProviderName);
-            connection.Open();
-            DataRow[] dataRows = GetRestrictions(connection, "Tables");
-            string[] restrictions = new string[dataRows.Length];
-            // The restrictions array is positional, one slot per restriction the provider reports.
-            // Only the table_type slot is set, to "TABLE"; null slots do not filter.
-            for (int i = 0; i < dataRows.Length; i++)
+            using (DbConnection connection = GetDbConnection(conn.ConnectionString, conn.ProviderName))
             {
-                if (dataRows[i]["RestrictionName"].ToString().ToLower() == "table_type")
+                connection.Open();
+                DataRow[] dataRows = GetRestrictions(connection, "Tables");
+                string[] restrictions = new string[dataRows.Length];
+                // The restrictions array is positional, one slot per restriction the provider
+                // reports. Only the table_type slot is set, to "TABLE"; null slots do not filter.
+                for (int i = 0; i < dataRows.Length; i++)
                 {
-                    restrictions[i] = "TABLE";
+                    if (dataRows[i]["RestrictionName"].ToString().ToLower() == "table_type")
+                    {
+                        restrictions[i] = "TABLE";
+                    }
                 }
-            }
-            DataTable dt = connection.GetSchema("Tables", restrictions);
-            foreach (DataRow row in dt.Rows)
-            {
-                cols.Add(new QueryColumn()
+                DataTable dt = connection.GetSchema("Tables", restrictions);
+                foreach (DataRow row in dt.Rows)
                 {
-                    Column = row["TABLE_NAME"].ToString(),
-                    Selected = false
-                });
+                    cols.Add(new QueryColumn()
+                    {
+                        Column = row["TABLE_NAME"].ToString(),
+                        Selected = false
+                    });
+                }
+                
+                connection.Close();
             }
-            
-            connection.Close();
             cols.Sort((x, y) => x.Column.CompareTo(y.Column));
             return cols.ToArray();
         }

@@ -669,7 +669,7 @@ namespace Talbenor.Web.UI.FireServiceQueryTool.Dialogs
 			SubContainer displayResultsAsContainer = new SubContainer
 			{
 				ID = "DisplayResultsAsContainer",
-				ControlTitle = GetTextFromResources(m_displayResultsAsText, "FireQuery_Dialog_FeaturesFound_Text",  "Display Results as:"),
+				ControlTitle = GetTextFromResources(m_displayResultsAsText, "FireQuery_Dialog_DisplayResultsAs_Text",  "Display Results as:"),
 				ContentContainerCssClass = "fireQueryContentContainerShort"
 			};
 			searchBox.Controls.Add(displayResultsAsContainer);
@@ -719,7 +719,7 @@ namespace Talbenor.Web.UI.FireServiceQueryTool.Dialogs
 			FireQueryDb database = new FireQueryDb();
 			// The setup is read again here instead of reusing the one from CreateChildControls, so
 			// each config request queries the database for the column names and option lists.
-			FireQueryConfiguration fireQueryConfig = database.GetInitialSetup();
+			FireQueryConfiguration fireQueryConfig = database.GetInitialSetup() ?? new FireQueryConfiguration();
 
 			// The result is a fragment of a JavaScript object literal appended to the base config,
 			// not a complete JSON document. Text values go through GetJsonString, but id and
@@ -740,11 +740,11 @@ namespace Talbenor.Web.UI.FireServiceQueryTool.Dialogs
 				GetJsonString(ClientID), 
 				GetJsonString(GetTextFromResources(m_featuresFoundText, "FireQuery_Dialog_FeaturesFound_Text", "Feature(s) found")), 
 				GetJsonString(GetTextFromResources(m_showMoreText, "FireQuery_Dialog_ShowMore_Text", "show more")), 
-				GetTextFromResources("150", "FireQuery_Dialog_PopupHeight_Value", "150"), 
-				GetTextFromResources("400", "FireQuery_Dialog_PopupWidth_Value", "400"), 
+				GetTextFromResources(m_popupHeight > 0 ? m_popupHeight.ToString() : null, "FireQuery_Dialog_PopupHeight_Value", "150"), 
+				GetTextFromResources(m_popupWidth > 0 ? m_popupWidth.ToString() : null, "FireQuery_Dialog_PopupWidth_Value", "400"), 
 				GetJsonString(GetTextFromResources("More info", "FireQuery_Dialog_MoreInfo_Text", "More info")),
-				GetJsonString(GetTextFromResources("Download", "FireQuery_Dialog_Download_Text", "Download")),
-				GetJsonString(GetTextFromResources("Zoom To Selected", "FireQuery_Dialog_ZoomToSelected_Text", "Zoom To Selected")),
+				GetJsonString(GetTextFromResources(m_downloadText, "FireQuery_Dialog_Download_Text", "Download")),
+				GetJsonString(GetTextFromResources(m_zoomToSelectedText, "FireQuery_Dialog_ZoomToSelected_Text", "Zoom To Selected")),
 				GetAttributes(fireQueryConfig, database),
 				GetIncidentTypes(fireQueryConfig, database),
 				GetJsonString(GetTextFromResources(m_attributeSelectText, "FireQuery_Dialog_Attributes_DefaultText", "Attributes")),

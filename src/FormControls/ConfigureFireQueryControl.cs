@@ -80,7 +80,7 @@ namespace Talbenor.Web.UI.FireServiceQueryTool.FormControls
             base.CreateChildControls();
 
             var fireQueryDb = new FireQueryDb();
-            FireQueryConfiguration fireQueryConfiguration = fireQueryDb.GetInitialSetup();
+            FireQueryConfiguration fireQueryConfiguration = fireQueryDb.GetInitialSetup() ?? new FireQueryConfiguration();
 
             //Create the Connection Strings Drop Down
             m_connectionStringsDropDownList = new DropDownList()

@@ -40,18 +40,18 @@ namespace FireQuery.Tests
         [Fact]
         public void DownloadReturnsTheSessionsResultAsCsv()
         {
-            string id = SearchTests.Search(site, types: new[] { "Flood" }).GetProperty("searchID").GetString();
+            string id = SearchTests.Search(site, types: new[] { "Road Traffic Collision" }).GetProperty("searchID").GetString();
             string[] lines = site.Get("FireQueryDownload.ashx?SearchID=" + id).Split('\n').Select(l => l.Trim()).ToArray();
             Assert.Equal("casualties,easting,incident_date,incident_type,northing,property_type,station_ground", lines[0]);
-            Assert.StartsWith("0,3,", lines[1]);
-            Assert.EndsWith(",Flood,30,,North,", lines[1]);
+            Assert.StartsWith("2,4,", lines[1]);
+            Assert.EndsWith(",Road Traffic Collision,40,\"Road, \"\"A1\"\"\",East", lines[1]);
             Assert.Equal("", lines[2]);
         }
 
         [Fact]
         public void AttributeValuesAreTheDistinctValuesWithNullNamed()
         {
-            Assert.Equal(new[] { "House", "NULL", "Road", "Shop" },
+            Assert.Equal(new[] { "House", "NULL", "Road, \"A1\"", "Shop" },
                 Site.Strings(site.Call("GetFireQueryAttributeValues", new { columnName = "property_type" })));
         }
 
@@ -114,6 +114,8 @@ namespace FireQuery.Tests
                     File.WriteAllText(Path.Combine(folder, "Broken.dll"), "not an assembly");
                 }
                 site.RestartUntilGetTables(HttpStatusCode.InternalServerError);
+                // The setup cannot be read then, and both dialogs still render.
+                Assert.Contains("<option value=\"Incidents\">Incidents</option>", site.Get("Default.aspx"));
                 Assert.Contains("FireQueryConfigurationManager constructor - Failed to load " + Site.Folder + "/bin/x",
                     File.ReadAllText(Path.Combine(Site.Folder, "app_data/errorlog/errors.log")));
                 foreach (string folder in folders)

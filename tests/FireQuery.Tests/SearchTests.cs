@@ -76,6 +76,7 @@ namespace FireQuery.Tests
         public void ADefinedDateKeepsThatDay()
         {
             Assert.Equal(new[] { 3 }, Eastings(Search(site, fromDate: "04/02/2020", toDate: "04/02/2020", definedDate: true)));
+            Assert.Equal(new[] { 3 }, Eastings(Search(site, fromDate: "04/02/2020", definedDate: true)));
         }
 
         [Fact]

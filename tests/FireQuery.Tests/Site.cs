@@ -40,7 +40,7 @@ namespace FireQuery.Tests
                         ('Fire', 'North', '2020-02-01 08:15', 1, 10, 'House', 0),
                         ('Fire', 'South', '2020-02-03 10:00', 2, 20, 'Shop', 1),
                         ('Flood', 'North', '2020-02-04 22:40', 3, 30, NULL, 0),
-                        ('Road Traffic Collision', 'East', '2020-02-08 17:05', 4, 40, 'Road', 2),
+                        ('Road Traffic Collision', 'East', '2020-02-08 17:05', 4, 40, 'Road, ""A1""', 2),
                         ('Fire', 'East', '2020-02-10 13:30', 5, 50, 'House', 0);", connection).ExecuteNonQuery();
             }
             Configure(new Site(), VisibleAttributes);
