@@ -171,10 +171,10 @@ namespace Talbenor.Web.UI.FireServiceQueryTool
                 List<ResultColumn> newList = new List<ResultColumn>();
                 for (int i = 0; i < dt.Columns.Count; i++)
                 {
-                    var columnName = dt.Columns[i];
-                    if (columnName.ColumnName.ToLower() != "geometry")
+                    var column = dt.Columns[i];
+                    if (column.ColumnName.ToLower() != "geometry")
                     {
-                        newList.Add(new ResultColumn(columnName.ColumnName.ToUpper(), (string.Empty == dr[columnName].ToString() ? "" : dr[columnName] == null ? "null" : dr[columnName].ToString())));
+                        newList.Add(new ResultColumn(column.ColumnName.ToUpper(), (string.Empty == dr[column].ToString() ? "" : dr[column] == null ? "null" : dr[column].ToString())));
                     }
                 }
 

@@ -600,7 +600,7 @@ namespace Talbenor.Web.UI.FireServiceQueryTool.DatabaseFunctions
                 // The placeholder numbers are not in SET order. ConfigurationID is {5}, matching
                 // the sixth GetDBParameterString, and DateFormat through NorthingColumn are {6} to
                 // {8}.
-                string insertQuery = string.Format("UPDATE FireQueryConfiguration SET ConnectionStringName={0}, TableName={1}, IncidentTypeColumn={2}, DateColumn={3}, SearchAreaColumn={4},DateFormat={6}, EastingColumn={7},NorthingColumn={8} WHERE ConfigurationID={5}",
+                string updateQuery = string.Format("UPDATE FireQueryConfiguration SET ConnectionStringName={0}, TableName={1}, IncidentTypeColumn={2}, DateColumn={3}, SearchAreaColumn={4},DateFormat={6}, EastingColumn={7},NorthingColumn={8} WHERE ConfigurationID={5}",
                             GetDBParameterString("ConnectionStringName",m_provider),
                             GetDBParameterString("TableName",m_provider),
                             GetDBParameterString("IncidentTypeColumn",m_provider),
@@ -613,7 +613,7 @@ namespace Talbenor.Web.UI.FireServiceQueryTool.DatabaseFunctions
                             );
 
                                 RunQuery(connection,
-                                insertQuery,
+                                updateQuery,
                                 new DbParameter[] { GetParameter("ConnectionStringName",connectionName,m_provider),
                                     GetParameter("TableName",incidentsTable,m_provider),
                                     GetParameter("IncidentTypeColumn",incidentTypeColumn,m_provider),
@@ -809,14 +809,14 @@ namespace Talbenor.Web.UI.FireServiceQueryTool.DatabaseFunctions
                 string query = string.Format("SELECT COUNT(*) FROM FireQueryConfiguration WHERE ConnectionStringName={0} AND TableName={1}",
                     GetDBParameterString("ConnectionString",m_provider),
                     GetDBParameterString("TableName",m_provider));
-                long configures = RunScalarQuery(connection,
+                long configurationCount = RunScalarQuery(connection,
                                                 query,
                                                 new DbParameter[] { 
                                                         GetParameter("ConnectionString",connectionName,m_provider),
                                                         GetParameter("TableName",table,m_provider)
                                                 });
                 connection.Close();
-                return configures > 0;
+                return configurationCount > 0;
             }
         }
 

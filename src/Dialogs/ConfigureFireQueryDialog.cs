@@ -42,9 +42,9 @@ namespace Talbenor.Web.UI.FireServiceQueryTool.Dialogs
             base.CreateChildControls();
             // The form receives this dialog's script placeholder so its scripts render where the
             // dialog's do.
-            ConfigureFireQueryControl FQetForm = new ConfigureFireQueryControl() { ID = "ConfigureFireQuery", ScriptContentPlaceHolder = this.ScriptContentPlaceHolder };
+            ConfigureFireQueryControl configureFireQueryForm = new ConfigureFireQueryControl() { ID = "ConfigureFireQuery", ScriptContentPlaceHolder = this.ScriptContentPlaceHolder };
            
-            Controls.Add(FQetForm);
+            Controls.Add(configureFireQueryForm);
         }
         #endregion Control Composition
 

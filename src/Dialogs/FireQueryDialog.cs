@@ -37,7 +37,7 @@ namespace Talbenor.Web.UI.FireServiceQueryTool.Dialogs
 		private string m_dayLabel;
 		private string m_datePlaceHolder;
 		private string m_timePlaceHolder;
-		private bool m_alloMultiLayerSearch;
+		private bool m_allowMultiLayerSearch;
 		private string m_downloadText;
 		private string m_resultDialogTitle;
 		private string m_zoomToSelectedText;
@@ -215,8 +215,8 @@ namespace Talbenor.Web.UI.FireServiceQueryTool.Dialogs
 		/// </summary>
 		public bool AllowMultiLayerSearch
 		{
-			get { return m_alloMultiLayerSearch; }
-			set { m_alloMultiLayerSearch = value; }
+			get { return m_allowMultiLayerSearch; }
+			set { m_allowMultiLayerSearch = value; }
 		}
 
 		/// <summary>
