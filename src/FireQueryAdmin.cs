@@ -75,7 +75,7 @@ namespace Talbenor.Web.UI.FireServiceQueryTool
             localConfigureFireQueryDialog.DialogWidth = Talbenor.Web.UI.Controls.DialogWidthEnum.Small;
             localConfigureFireQueryDialog.CssClass = "hidden";
             localConfigureFireQueryDialog.FooterId = this.FooterId;
-            m_fireQueryAdminDialog = (DialogBase)localConfigureFireQueryDialog;
+            m_fireQueryAdminDialog = localConfigureFireQueryDialog;
 
             m_fireQueryAdminMenuItem = new MenuItem
             {

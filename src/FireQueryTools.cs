@@ -94,12 +94,10 @@ namespace Talbenor.Web.UI.FireServiceQueryTool
 
                 Session[guid] = returnTable;
 
-                var resultRow = new ResultRow[] { };
-
-                resultRow = DataTable2List(returnTable);
+                var resultRows = DataTable2List(returnTable);
 
                 // Here we Return back to the Javascript a Total blind search Result.
-                searchResults = new { query = fireQueryDb.GetQueryString(incidentTypes, singleIncidentWithCriteria, incidentCriteria, betweenDates, betweenTimes, definedDay, definedDate, fromDate, toDate, fromTime, toTime, searchArea), columns = this.GetColumns(resultRow), data = this.GetData(resultRow), iconInfo = iconInfo, searchID = guid };
+                searchResults = new { query = fireQueryDb.GetQueryString(incidentTypes, singleIncidentWithCriteria, incidentCriteria, betweenDates, betweenTimes, definedDay, definedDate, fromDate, toDate, fromTime, toTime, searchArea), columns = this.GetColumns(resultRows), data = this.GetData(resultRows), iconInfo = iconInfo, searchID = guid };
             }
             catch (Exception ex)
             {
