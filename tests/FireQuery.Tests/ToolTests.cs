@@ -7,9 +7,9 @@ using Xunit;
 namespace FireQuery.Tests
 {
     /// <summary>
-    /// One test for each job of the tool, through the running site.
+    /// One test for each thing the tool does, through the running site.
     /// </summary>
-    public class JobTests
+    public class ToolTests
     {
         private readonly Site site = new Site();
 
